@@ -21,6 +21,7 @@ using ZebraEmulator.App.Localization;
 using ZebraEmulator.App.Services;
 using ZebraEmulator.Core.Localization;
 using ZebraEmulator.Core.Models;
+using ZebraEmulator.Core.Network;
 using ZebraEmulator.Core.Rendering;
 using ZebraEmulator.Core.Storage;
 using ZebraEmulator.Core.Updates;

@@ -43,6 +43,8 @@ public sealed partial class PrinterViewModel : ViewModelBase
     /// </summary>
     private bool _loading;
 
+    public PrinterViewModel(PrinterHost host) => _host = host;
+
     // Partial properties through property changed -> applied live.
 
     [ObservableProperty]

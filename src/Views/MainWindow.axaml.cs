@@ -5,6 +5,7 @@
  * dropped files are read into name and byte pairs for OpenFiles.
  */
 using Avalonia.Controls;
+using Avalonia.Controls.Templates;
 using Avalonia.Input;
 using Avalonia.Interactivity;
 using Avalonia.Platform.Storage;
@@ -19,7 +20,8 @@ public partial class MainWindow : Window
 {
     public MainWindow()
     {
-        InitializeComponent();
+        InitializeComponent(loadXaml: true);
+        LogList.ItemTemplate = new FuncDataTemplate<LogEntryViewModel>((_, _) => BuildLogEntry());
         AddHandler(DragDrop.DragEnterEvent, OnDragEnter);
         AddHandler(DragDrop.DragLeaveEvent, (_, _) => DropOverlay.IsVisible = false);
         AddHandler(DragDrop.DropEvent, OnDrop);
