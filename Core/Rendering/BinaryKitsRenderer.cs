@@ -5,6 +5,7 @@
 using BinaryKits.Zpl.Label.Elements;
 using BinaryKits.Zpl.Viewer;
 using BinaryKits.Zpl.Viewer.ElementDrawers;
+using SkiaSharp;
 using ZebraEmulator.Core.Localization;
 using ZebraEmulator.Core.Models;
 
@@ -31,9 +32,9 @@ public sealed class BinaryKitsRenderer : IZplRenderer
             var elements = analysis.LabelInfos.LastOrDefault()?.ZplElements ?? Array.Empty<ZplElementBase>();
             var drawer = new ZplElementDrawer(storage, new DrawerOptions { OpaqueBackground = true });
             var density = (int)Math.Round(settings.Dpi / 25.4);
-            var bytes = pdf
-                ? drawer.DrawPdf(elements, settings.WidthMm, settings.HeightMm, density)
-                : drawer.Draw(elements, settings.WidthMm, settings.HeightMm, density);
+            var bytes = drawer.Draw(elements, settings.WidthMm, settings.HeightMm, density);
+            if (pdf)
+                bytes = Pdf(bytes, settings);
 
             var warnings = analysis.Errors
                 .Concat(analysis.UnknownCommands.Select(c => Text.T("Comando não suportado", "Unsupported command", "Comando no soportado") + ": " + c))
@@ -44,5 +45,20 @@ public sealed class BinaryKitsRenderer : IZplRenderer
         {
             throw new ZplRenderException(Text.T("Não foi possível desenhar a etiqueta", "Could not draw the label", "No se pudo dibujar la etiqueta") + ": " + error.Message, error);
         }
+    }
+
+    /// <summary>One page of the label's size in points, the drawn image filling it.</summary>
+    private static byte[] Pdf(byte[] png, LabelSettings settings)
+    {
+        using var image = SKImage.FromEncodedData(png);
+        using var output = new MemoryStream();
+        using (var document = SKDocument.CreatePdf(output))
+        {
+            var page = new SKRect(0, 0, (float)(settings.WidthMm / 25.4 * 72), (float)(settings.HeightMm / 25.4 * 72));
+            document.BeginPage(page.Width, page.Height).DrawImage(image, page);
+            document.EndPage();
+            document.Close();
+        }
+        return output.ToArray();
     }
 }
