@@ -126,11 +126,15 @@ public sealed class PrinterHost
                     break;
 
                 data.Write(buffer, 0, read);
-                for (var queries = CountStatusQueries(data); answered < queries; answered++)
+                // Only the new bytes, with the two before them where a ~HS may have been split.
+                var from = Math.Max(0, (int)data.Length - read - 2);
+                var queries = CountStatusQueries(data.GetBuffer().AsSpan(from, (int)data.Length - from));
+                for (var i = 0; i < queries; i++)
                 {
                     await stream.WriteAsync(HostStatus(), stop);
                     Raise(Log, new PrinterLogEntry(DateTimeOffset.Now, endPoint, Text.T("Status respondido (~HS)", "Status answered (~HS)", "Estado respondido (~HS)")));
                 }
+                answered += queries;
             }
         }
         catch (Exception error) when (error is IOException or SocketException)
@@ -158,9 +162,8 @@ public sealed class PrinterHost
         Raise(JobReceived, job);
     }
 
-    private static int CountStatusQueries(MemoryStream data)
+    private static int CountStatusQueries(ReadOnlySpan<byte> span)
     {
-        var span = data.GetBuffer().AsSpan(0, (int)data.Length);
         var count = 0;
         for (int at; (at = span.IndexOf("~HS"u8)) >= 0; span = span[(at + 3)..])
             count++;
