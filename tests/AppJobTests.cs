@@ -117,8 +117,11 @@ public sealed class AppJobTests
         await vm.StartAsync();
 
         Assert.Equal("10.0.0.2", Assert.Single(vm.Jobs).Source);
+        var rendering = vm.SelectedLabel!;
         vm.ClearHistoryCommand.Execute(null);
         Assert.Empty(vm.Jobs);
+        await Task.Delay(1000);
+        Assert.Null(rendering.Preview);
         Assert.False(Directory.Exists(paths.JobsDirectory));
         await host.StopAsync();
     });

@@ -196,7 +196,8 @@ previous?.Dispose();
 
 public void Dispose()
 {
-// PreviewPng is not cleared here.
+// PreviewPng is not cleared here. The version bump makes a render still running drop its results.
+_renderVersion++;
 Preview?.Dispose();
 ComparePreview?.Dispose();
 }
