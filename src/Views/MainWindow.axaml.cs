@@ -70,7 +70,6 @@ public partial class MainWindow : Window
         IStorageItem[]? items = e.DataTransfer.TryGetFiles();
         // A drop that carries no files ends here without changing the view model.
         if (items == null) return;
-        System.Collections.Generic.IReadOnlyList<(string name, byte[] data)> files = await WindowServices.ReadAllAsync(items);
-        vm.OpenFiles(files);
+        vm.OpenFiles(await WindowServices.ReadAllAsync(items));
     }
 }
