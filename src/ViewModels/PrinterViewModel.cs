@@ -16,7 +16,7 @@ using ZebraEmulator.Core.Network;
 using ZebraEmulator.Core.Rendering;
 using Text = ZebraEmulator.Core.Localization.Text;
 using Storage = ZebraEmulator.Core.Storage;
-using T = ZebraEmulator.App.Localization.Strings;
+using ZebraEmulator.App.Localization;
 
 namespace ZebraEmulator.App.ViewModels;
 
@@ -30,7 +30,7 @@ public sealed partial class PrinterViewModel : ViewModelBase
     /// </summary>
     public static IReadOnlyList<LanguageOption> LanguageOptions { get; } =
     [
-        new("auto", T.LanguageAuto),
+        new("auto", Strings.LanguageAuto),
         new("pt", "Português"),
         new("en", "English"),
         new("es", "Español")
