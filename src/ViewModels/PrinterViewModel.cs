@@ -111,17 +111,17 @@ public sealed partial class PrinterViewModel : ViewModelBase
     /// </summary>
     public bool IsWarning => IsOnline && ErrorFlag() is not null;
 
-    /// <summary>"Operando" / "Atenção · …" / "Parada" for the mocked PrinterCard.</summary>
+    /// <summary>"Operando" / "Atenção · …" / "Parada" for the printer card.</summary>
     public string StatusText => IsOnline
         ? ErrorFlag() is { } flag ? $"{Text.T("Atenção", "Warning", "Atención")} · {flag}" : Text.T("Operando", "Running", "Operando")
         : Text.T("Parada", "Stopped", "Detenida");
 
-    /// <summary>"Atenção · cabeça aberta · 192.168.0.10:9100" for the mocked summary header.</summary>
+    /// <summary>"Atenção · cabeça aberta · 192.168.0.10:9100" for the summary header.</summary>
     public string Pill => Endpoints.Count > 0 && IsOnline
         ? $"{StatusText} · {Endpoints[0]}"
         : StatusText;
 
-    /// <summary>"Also at …" line of the mocked PrinterCard, when there is more than one address.</summary>
+    /// <summary>"Also at …" line of the printer card, when there is more than one address.</summary>
     public string? OtherEndpoints => Endpoints.Count > 1
         ? Text.T("Também em ", "Also at ", "También en ") + string.Join(", ", Endpoints.Skip(1))
         : null;
